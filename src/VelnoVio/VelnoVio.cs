@@ -70,7 +70,8 @@ namespace VelnoVio
             LoadSettings();
 
             _sharedClient = new HttpClient();
-            _sharedClient.BaseAddress = new Uri("https://www.ixnotec.com/");
+            _sharedClient.BaseAddress =
+                new Uri(Environment.GetEnvironmentVariable("IXNOTEC_URL") ?? "https://www.ixnotec.com/");
 
             VerifyLogin();
 
@@ -193,7 +194,7 @@ namespace VelnoVio
 
                     // Execute the request asynchronously
                     Task<HttpResponseMessage> requestTask =
-                        _sharedClient.PostAsync("https://www.ixnotec.com/api/v1/tool/upload_image", formData);
+                        _sharedClient.PostAsync("api/v1/tool/upload_image", formData);
 
                     if (!requestTask.Wait(TimeSpan.FromMinutes(1)))
                     {
@@ -230,7 +231,7 @@ namespace VelnoVio
 
                 Console.Out.WriteLine("File IDs: " + string.Join(", ", imageIds));
 
-                var url = new Uri("https://www.ixnotec.com/");
+                var url = _sharedClient.BaseAddress;
                 if (argPluginTask.PluginAction.Identifier == PrepareUscoRegistration.Identifier)
                 {
                     String titleOfWork = "";
@@ -259,7 +260,7 @@ namespace VelnoVio
 
                     // Execute the request asynchronously
                     Task<HttpResponseMessage> requestTask =
-                        _sharedClient.PostAsync("https://www.ixnotec.com/api/v1/tool/create_usco_registration",
+                        _sharedClient.PostAsync("api/v1/tool/create_usco_registration",
                             formData);
 
                     if (!requestTask.Wait(TimeSpan.FromMinutes(1)))
@@ -400,7 +401,7 @@ namespace VelnoVio
             var jsonContent = new StringContent(
                 JsonSerializer.Serialize(new {tooluser = Settings.Email, toolpw = Settings.Password}), Encoding.UTF8,
                 "application/json");
-            var loginTask = _sharedClient.PostAsync("https://www.ixnotec.com/api/v1/tool/verify_login",
+            var loginTask = _sharedClient.PostAsync("api/v1/tool/verify_login",
                 jsonContent);
             loginTask.Wait();
             if (loginTask.Result.IsSuccessStatusCode)
