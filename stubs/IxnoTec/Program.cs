@@ -18,17 +18,18 @@ app.MapPost("/api/v1/tool/upload_image", async (HttpRequest request) =>
     if (!SignedIn(form["tooluser"], form["toolpw"])) return Results.StatusCode(403);
     var file = form.Files["image"];
     if (file == null) return Results.BadRequest();
-    var bytes = new MemoryStream();
-    await file.CopyToAsync(bytes);
+    var copy = new MemoryStream();
+    await file.CopyToAsync(copy);
+    var bytes = copy.ToArray();
     lock (sets)
     {
         var set = sets.Find(s => s.Name == form["imageset"]);
         if (set == null) sets.Add(set = new ImageSet(sets.Count + 1, form["imageset"].ToString(), new List<Image>()));
         var image = set.Images.Find(i => (form["sfed"] == "1" && i.FileName == file.FileName) ||
-                                         (form["qopt"] == "1" && i.Bytes.SequenceEqual(bytes.ToArray())));
+                                         (form["qopt"] == "1" && i.Bytes.SequenceEqual(bytes)));
         if (image == null)
         {
-            images.Add(image = new Image(images.Count + 1, file.FileName, bytes.ToArray()));
+            images.Add(image = new Image(images.Count + 1, file.FileName, bytes));
             set.Images.Add(image);
         }
         return Results.Text($"OK {image.Id} {set.Id}");
