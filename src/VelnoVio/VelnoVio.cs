@@ -177,7 +177,8 @@ namespace VelnoVio
                         throw new PluginOperationCancelled();
                     }
 
-                    StreamContent streamContent = new StreamContent(File.Open(files[i], FileMode.Open, FileAccess.Read));
+                    StreamContent streamContent =
+                        new StreamContent(File.Open(files[i], FileMode.Open, FileAccess.Read, FileShare.Read));
 
                     MultipartFormDataContent formData = new MultipartFormDataContent();
 
@@ -403,8 +404,17 @@ namespace VelnoVio
                 "application/json");
             var loginTask = _sharedClient.PostAsync("api/v1/tool/verify_login",
                 jsonContent);
-            loginTask.Wait();
-            if (loginTask.Result.IsSuccessStatusCode)
+            bool loggedIn;
+            try
+            {
+                loggedIn = loginTask.Wait(TimeSpan.FromMinutes(1)) && loginTask.Result.IsSuccessStatusCode;
+            }
+            catch (AggregateException)
+            {
+                loggedIn = false;
+            }
+
+            if (loggedIn)
             {
                 AuthorizationStatus = LoginStatus.ShowLoginOk;
                 Console.Out.WriteLine("verifyLogin -> OK");

@@ -146,6 +146,17 @@ namespace VelnoVio.Tests
             next.UpdateSettings("password", "secret");
             Assert.True(next.HandleEvent(SettingsEvent.ButtonClicked, new ButtonItem("loginButton", "Login")));
             Assert.Equal(new[] {"logoutButton", "Logged in as me@example.com"}, Panel(next));
+
+            Dispose();
+            Environment.SetEnvironmentVariable("IXNOTEC_URL", "http://127.0.0.1:1/");
+            try
+            {
+                Assert.Equal(new[] {"email", "password", "loginButton"}, Panel(Start()));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("IXNOTEC_URL", _service.Address);
+            }
         }
 
         [Fact]
@@ -168,10 +179,9 @@ namespace VelnoVio.Tests
         public void UploadSkipsDuplicateFilenamesAndOpticalDuplicatesAsTheFormSays()
         {
             var plugin = NewPlugin();
-            // new copies for each upload: Mono's HttpClient leaves the files of the last one open
-            string[] Files() => new[] {Image("one.jpg", "A"), Image("one.jpg", "B"), Image("two.jpg", "A")};
-            Publish(plugin, plugin.UploadToIxnoTec, Files(), Form("Skip names", skipNames: true));
-            Publish(plugin, plugin.UploadToIxnoTec, Files(), Form("Skip copies", optical: true));
+            var files = new[] {Image("one.jpg", "A"), Image("one.jpg", "B"), Image("two.jpg", "A")};
+            Publish(plugin, plugin.UploadToIxnoTec, files, Form("Skip names", skipNames: true));
+            Publish(plugin, plugin.UploadToIxnoTec, files, Form("Skip copies", optical: true));
             var listed = _service.Get("");
             Assert.Matches(@"Skip names\n  image \d+ one.jpg 1 bytes\n  image \d+ two.jpg 1 bytes\n(?!  )", listed);
             Assert.Matches(@"Skip copies\n  image \d+ one.jpg 1 bytes\n  image \d+ one.jpg 1 bytes\n(?!  )", listed);
