@@ -17,7 +17,8 @@ namespace CaptureOneHost
         {
             var startFolder = Environment.CurrentDirectory;
             Environment.CurrentDirectory =
-                AppDomain.CurrentDomain.BaseDirectory.Replace("example/CaptureOneHost", "src/VelnoVio");
+                AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("example", "CaptureOneHost"),
+                    Path.Combine("src", "VelnoVio"));
             var entryPoint = XDocument.Load("manifest.xml").Root.Element("entryPoint").Value;
             var plugin = Activator.CreateInstance(Assembly.LoadFrom(Path.GetFullPath(entryPoint + ".dll"))
                 .GetExportedTypes().Single(type => type.Name == entryPoint));

@@ -23,8 +23,9 @@ namespace VelnoVio.Tests
             listener.Start();
             Address = "http://127.0.0.1:" + ((IPEndPoint) listener.LocalEndpoint).Port + "/";
             listener.Stop();
-            var service = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.Replace("tests/VelnoVio.Tests",
-                "stubs/IxnoTec").Replace("net48", "net10.0"), "IxnoTec.dll");
+            var service = Path.Combine(AppDomain.CurrentDomain.BaseDirectory
+                .Replace(Path.Combine("tests", "VelnoVio.Tests"), Path.Combine("stubs", "IxnoTec"))
+                .Replace("net48", "net10.0"), "IxnoTec.dll");
             _service = Process.Start(new ProcessStartInfo("dotnet",
                 $"\"{service}\" --urls {Address} --user me@example.com --password secret") {UseShellExecute = false});
             Environment.SetEnvironmentVariable("IXNOTEC_URL", Address);
