@@ -182,7 +182,7 @@ namespace VelnoVio
 
                     MultipartFormDataContent formData = new MultipartFormDataContent();
 
-                    // N.B.! Email and password aren?t needed unless the user is
+                    // N.B.! Email and password aren't needed unless the user is
                     // not logged in with a session cookie already.
                     formData.Add(new StringContent(Settings.Email), "tooluser");
                     formData.Add(new StringContent(Settings.Password), "toolpw");
@@ -244,14 +244,14 @@ namespace VelnoVio
 
                     MultipartFormDataContent formData = new MultipartFormDataContent();
 
-// N.B.! Email and password aren?t needed unless the user is
-// not logged in with a session cookie already.
+                    // N.B.! Email and password aren't needed unless the user is
+                    // not logged in with a session cookie already.
                     formData.Add(new StringContent(Settings.Email), "tooluser");
                     formData.Add(new StringContent(Settings.Password),
                         "toolpw");
                     formData.Add(new StringContent(titleOfWork), "title");
 
-// Add a value positive integer for each ?name?="image_ids[]" form field
+                    // Add a value positive integer for each "name"="image_ids[]" form field
                     foreach (string imageId in imageIds)
                     {
                         formData.Add(new StringContent(imageId), "image_ids[]");
