@@ -145,20 +145,22 @@ namespace VelnoVio
                 bool skipDuplicateFilenames = false;
                 string imageSet = "Uploaded From CaptureOne";
                 {
-                    if (argPluginTask.Settings.TryGetValue("optical-deduplication", out var value) && value is bool)
+                    if (argPluginTask.Settings.TryGetValue("optical-deduplication", out var opticalValue) &&
+                        opticalValue is bool)
                     {
-                        opticalDeduplication = (bool) value;
+                        opticalDeduplication = (bool) opticalValue;
                     }
 
-                    if (argPluginTask.Settings.TryGetValue("skip-duplicate-filenames", out var value2) &&
-                        value2 is bool)
+                    if (argPluginTask.Settings.TryGetValue("skip-duplicate-filenames", out var skipValue) &&
+                        skipValue is bool)
                     {
-                        skipDuplicateFilenames = (bool) value2;
+                        skipDuplicateFilenames = (bool) skipValue;
                     }
 
-                    if (argPluginTask.Settings.TryGetValue("image-set", out var value3) && value3 is string)
+                    if (argPluginTask.Settings.TryGetValue("image-set", out var imageSetValue) &&
+                        imageSetValue is string)
                     {
-                        imageSet = (string) value3;
+                        imageSet = (string) imageSetValue;
                     }
                 }
 
@@ -237,9 +239,9 @@ namespace VelnoVio
                 {
                     String titleOfWork = "";
 
-                    if (argPluginTask.Settings.TryGetValue("title-of-work", out var value5) && value5 is string)
+                    if (argPluginTask.Settings.TryGetValue("title-of-work", out var titleValue) && titleValue is string)
                     {
-                        titleOfWork = (string) value5;
+                        titleOfWork = (string) titleValue;
                     }
 
                     MultipartFormDataContent formData = new MultipartFormDataContent();
